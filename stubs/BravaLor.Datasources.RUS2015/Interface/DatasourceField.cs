@@ -1,0 +1,10 @@
+// Stand-in for the BravaLor RUS2015 host's datasource SDK, which cannot be had here: only what src/ calls.
+namespace BravaLor.Datasources.RUS2015.Interface
+{
+    public class DatasourceField
+    {
+        public string Identifier { get; set; }
+        public string FieldLabel { get; set; }
+        public DatasourceFieldType FieldType { get; set; }
+    }
+}
