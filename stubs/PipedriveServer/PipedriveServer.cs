@@ -51,7 +51,8 @@ namespace PipedriveServer
                 return reply(Context, 401, new JObject { ["success"] = false, ["error"] = "You need to be authorized to make this request." });
 
             // "/v1/persons:(id,name,phone)": the resource, and the only fields to keep
-            string resource = Context.Request.Path.Value.StartsWith("/v1/") ? Context.Request.Path.Value.Substring(4) : "";
+            string path = Context.Request.Path.Value;
+            string resource = path.StartsWith("/v1/") ? path.Substring(4) : "";
             string[] selector = null;
             int colon = resource.IndexOf(":(");
             if (colon >= 0 && resource.EndsWith(")"))

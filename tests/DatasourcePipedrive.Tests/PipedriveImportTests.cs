@@ -18,6 +18,7 @@ namespace DatasourcePipedrive.Tests
     public class PipedriveImportTests
     {
         private const string token = "test-token";
+        private static readonly string accountFile = Path.Combine(AppContext.BaseDirectory, "data.json");
 
         static PipedriveImportTests()
         {
@@ -29,7 +30,7 @@ namespace DatasourcePipedrive.Tests
         [Fact]
         public void ImportsThePhoneNumbersOfOrganizationsAndPeople()
         {
-            var records = import(Path.Combine(AppContext.BaseDirectory, "data.json"), token, 100, out string url);
+            var records = import(accountFile, token, 100, out string url);
 
             Assert.Equal(new[]
             {
@@ -63,15 +64,15 @@ namespace DatasourcePipedrive.Tests
             File.WriteAllText(dataFile, account.ToString());
 
             var records = import(dataFile, token, 200, out _);
+            File.Delete(dataFile);
 
             Assert.Equal(Enumerable.Range(1, 1201).Select(id => id.ToString()), records.Select(r => (string)r["Identifier"]));
-            File.Delete(dataFile);
         }
 
         [Fact]
         public void AWrongTokenEndsInTheApiError()
         {
-            var e = Assert.Throws<InvalidOperationException>(() => import(Path.Combine(AppContext.BaseDirectory, "data.json"), "wrong-token", 100, out _));
+            var e = Assert.Throws<InvalidOperationException>(() => import(accountFile, "wrong-token", 100, out _));
             Assert.Contains("You need to be authorized to make this request.", e.Message);
         }
 
