@@ -31,7 +31,7 @@ namespace BravaLor.Datasources.Pipedrive.RUS2015
         {
             endpoint = Endpoint as PipedriveEndpoint;
             if (endpoint.ApiFieldSelector == null)
-                endpoint.ApiFieldSelector = autoSelectFieldsForEndpoint(endpoint, api.GetEndpointFields(endpoint as PipedriveEndpoint));
+                endpoint.ApiFieldSelector = autoSelectFieldsForEndpoint(endpoint, api.GetEndpointFields(endpoint));
             api.SetEndpoint(endpoint);
         }
 
